@@ -3,6 +3,7 @@
 // {"clientkey": "...", "companyInfo": {...}, "relaties": [...]}.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -67,7 +68,7 @@ namespace SnelStart
             string Body = "";
             if (Request.HttpMethod == "POST" && Path == "/b2b/token")
             {
-                var Form = HttpUtility.ParseQueryString(new StreamReader(Request.InputStream).ReadToEnd());
+                NameValueCollection Form = HttpUtility.ParseQueryString(new StreamReader(Request.InputStream).ReadToEnd());
                 if (Form["grant_type"] == "clientkey" && Form["clientkey"] == (string)mData["clientkey"])
                 {
                     string Token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
