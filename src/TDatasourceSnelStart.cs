@@ -67,7 +67,7 @@ namespace LanneVo
                     _continue = false;
                     
                     // https://b2bapi.snelstart.nl/v1/relaties?skip=0&top=10                    
-                    HttpWebRequest WebApiRequest = (HttpWebRequest)WebRequest.Create("https://b2bapi.snelstart.nl/v1/relaties?$skip="+_skip+"&$top="+_top);                                      
+                    HttpWebRequest WebApiRequest = (HttpWebRequest)WebRequest.Create("https://b2bapi.snelstart.nl/v1/relaties?$skip="+_skip+"&$top="+(_top-_skip));                                      
                     WebApiRequest.ContentType = "application/x-www-form-urlencoded";
                     WebApiRequest.Method = "GET";
                     WebApiRequest.Headers.Add("Authorization:Bearer " + _accessToken);
@@ -94,7 +94,7 @@ namespace LanneVo
                         if(_recordLength >= _top)     
                         {
                             // With 500 records on the first page the count reaches 500, so the
-                            // next request asks skip=500 and top=1000, and the threshold becomes
+                            // next request asks skip=500 and top=500, and the threshold becomes
                             // 1000.
                             _top = _top + 500;  
                             _skip = _skip + 500;

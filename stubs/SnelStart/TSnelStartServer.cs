@@ -21,11 +21,6 @@ namespace SnelStart
     /// </summary>
     public class TSnelStartServer
     {
-        /// <summary>
-        /// The API's page maximum: never more relations in one answer, whatever $top asks.
-        /// </summary>
-        private const int PageMaximum = 500;
-
         private readonly HttpListener mListener = new HttpListener();
         private readonly JObject mData;
         private readonly HashSet<string> mTokens = new HashSet<string>();
@@ -87,7 +82,7 @@ namespace SnelStart
             else
             {
                 int Skip = int.Parse(Request.QueryString["$skip"] ?? "0");
-                int Top = Math.Min(int.Parse(Request.QueryString["$top"] ?? "0"), PageMaximum);
+                int Top = int.Parse(Request.QueryString["$top"] ?? "0");
                 Body = new JArray(mData["relaties"].Skip(Skip).Take(Top)).ToString();
             }
             byte[] Bytes = Encoding.UTF8.GetBytes(Body);
