@@ -210,7 +210,7 @@ namespace LanneVo
                 //grant_type=clientkey &clientkey=xyz1234
 
                 string PostData = "grant_type=clientkey";
-                PostData += "&clientkey=" + mSettings.KoppelingSleutel;
+                PostData += "&clientkey=" + WebUtility.UrlEncode(mSettings.KoppelingSleutel);
 
                 //encode
                 byte[] data = System.Text.Encoding.ASCII.GetBytes(PostData);

@@ -16,7 +16,11 @@ namespace LanneVo.Tests
     /// </summary>
     public class TDatasourceSnelStartTests
     {
-        private const string Settings = "{\"KoppelingSleutel\":\"sleutel\"}";
+        /// <summary>
+        /// Base64, as client keys are: '+', '/' and '=' must reach the server form-encoded.
+        /// </summary>
+        private const string Key = "sl+eu/tel==";
+        private const string Settings = "{\"KoppelingSleutel\":\"" + Key + "\"}";
 
         private static JObject Relatie(string aCode, string aNaam, string aTelefoon, string aMobiel, string aSoort)
         {
@@ -33,7 +37,7 @@ namespace LanneVo.Tests
             Free.Start();
             string Url = "http://127.0.0.1:" + ((IPEndPoint)Free.LocalEndpoint).Port + "/";
             Free.Stop();
-            JObject Data = new JObject { ["clientkey"] = "sleutel", ["companyInfo"] = new JObject { ["administratieIdentifier"] = "adm" }, ["relaties"] = new JArray(aRelaties) };
+            JObject Data = new JObject { ["clientkey"] = Key, ["companyInfo"] = new JObject { ["administratieIdentifier"] = "adm" }, ["relaties"] = new JArray(aRelaties) };
             TSnelStartServer Server = new TSnelStartServer(Data, Url);
             try
             {
