@@ -74,7 +74,7 @@ namespace LanneVo
                     WebApiRequest.Headers.Add("Ocp-Apim-Subscription-Key:" + _subscriptionKey);
 
                     // Do the actual GET 
-                    StreamReader sr = new StreamReader(((HttpWebResponse)WebApiRequest.GetResponse()).GetResponseStream());
+                    using StreamReader sr = new StreamReader(((HttpWebResponse)WebApiRequest.GetResponse()).GetResponseStream());
                     dynamic response = JsonConvert.DeserializeObject(sr.ReadToEnd());
                     foreach(var v in response){
                         // Only the first listed relation kind is used to choose the link type.
@@ -226,7 +226,8 @@ namespace LanneVo
                 }
 
                 // do a post get
-                dynamic response = JObject.Parse(new StreamReader(((HttpWebResponse)WebApiRequest.GetResponse()).GetResponseStream()).ReadToEnd());              
+                using StreamReader Reader = new StreamReader(((HttpWebResponse)WebApiRequest.GetResponse()).GetResponseStream());
+                dynamic response = JObject.Parse(Reader.ReadToEnd());
                 // dynamische return de onderstaande waardes: access_token, token_type en expires_in
                 _accessToken = response.access_token;                                                          
             } 
@@ -250,7 +251,8 @@ namespace LanneVo
                 WebApiRequest.Method = "GET";                
                 WebApiRequest.Headers.Add("Authorization:Bearer " + _accessToken);
                 WebApiRequest.Headers.Add("Ocp-Apim-Subscription-Key:" + _subscriptionKey);                                 
-                dynamic response = JObject.Parse(new StreamReader(((HttpWebResponse)WebApiRequest.GetResponse()).GetResponseStream()).ReadToEnd());
+                using StreamReader Reader = new StreamReader(((HttpWebResponse)WebApiRequest.GetResponse()).GetResponseStream());
+                dynamic response = JObject.Parse(Reader.ReadToEnd());
                 // dynamische return de onderstaande waardes: bedrijfsnaam, administratieIdentifier, IsDemobestand en databaseVersie    
                 _administrationID = response.administratieIdentifier;
             }
