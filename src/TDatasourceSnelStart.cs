@@ -74,7 +74,7 @@ namespace LanneVo
                     WebApiRequest.Headers.Add("Ocp-Apim-Subscription-Key:" + _subscriptionKey);
 
                     // Do the actual GET 
-                    using StreamReader sr = new StreamReader(((HttpWebResponse)WebApiRequest.GetResponse()).GetResponseStream());
+                    using StreamReader sr = new StreamReader(WebApiRequest.GetResponse().GetResponseStream());
                     dynamic response = JsonConvert.DeserializeObject(sr.ReadToEnd());
                     foreach(var v in response){
                         // Only the first listed relation kind is used to choose the link type.
@@ -226,7 +226,7 @@ namespace LanneVo
                 }
 
                 // do a post get
-                using StreamReader Reader = new StreamReader(((HttpWebResponse)WebApiRequest.GetResponse()).GetResponseStream());
+                using StreamReader Reader = new StreamReader(WebApiRequest.GetResponse().GetResponseStream());
                 dynamic response = JObject.Parse(Reader.ReadToEnd());
                 // dynamische return de onderstaande waardes: access_token, token_type en expires_in
                 _accessToken = response.access_token;                                                          
@@ -251,7 +251,7 @@ namespace LanneVo
                 WebApiRequest.Method = "GET";                
                 WebApiRequest.Headers.Add("Authorization:Bearer " + _accessToken);
                 WebApiRequest.Headers.Add("Ocp-Apim-Subscription-Key:" + _subscriptionKey);                                 
-                using StreamReader Reader = new StreamReader(((HttpWebResponse)WebApiRequest.GetResponse()).GetResponseStream());
+                using StreamReader Reader = new StreamReader(WebApiRequest.GetResponse().GetResponseStream());
                 dynamic response = JObject.Parse(Reader.ReadToEnd());
                 // dynamische return de onderstaande waardes: bedrijfsnaam, administratieIdentifier, IsDemobestand en databaseVersie    
                 _administrationID = response.administratieIdentifier;
