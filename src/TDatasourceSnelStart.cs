@@ -100,7 +100,7 @@ namespace LanneVo
                             _skip = _skip + 500;
                             _continue = true;
                         }
-                        // Null means no code, no number at all, or a conversion error; such
+                        // Null means no code, no number at all, or an error; such
                         // records are skipped but still counted.
                         if (ContactRec != null)
                         {
@@ -141,13 +141,9 @@ namespace LanneVo
         protected string[] ContactRecord(String aRelatieSoort, String aRelatieCode, string aContactName, string aTelefoon, string aMobiel){
             try
             {   
-                string Id = aRelatieCode;
-                string ContactName = aContactName.ToString();
-                string Telefoon = aTelefoon.ToString();
-                string Mobiel = aMobiel.ToString();
                 // A contact needs a code and at least one number; an empty phone is fine when a
                 // mobile exists.
-                if (Id == "" || (Telefoon == "" && Mobiel == ""))
+                if (aRelatieCode == "" || (aTelefoon == "" && aMobiel == ""))
                     return null;                
                 else
                 {
@@ -155,12 +151,12 @@ namespace LanneVo
                     // link is null for relation kinds other than Leverancier and Klant.
                     return new string[]
                     {
-                        ContactName,
-                        Telefoon,
-                        Mobiel,
-                        aRelatieSoort == "Leverancier" ? "https://web.snelstart.nl/"+_administrationID+"/relations/suppliers/"+Id : 
+                        aContactName,
+                        aTelefoon,
+                        aMobiel,
+                        aRelatieSoort == "Leverancier" ? "https://web.snelstart.nl/"+_administrationID+"/relations/suppliers/"+aRelatieCode : 
                         //https://web.snelstart.nl/administrationId/relations/suppliers/id
-                        aRelatieSoort == "Klant" ? "https://web.snelstart.nl/"+_administrationID+"/relations/customers/"+Id : null,
+                        aRelatieSoort == "Klant" ? "https://web.snelstart.nl/"+_administrationID+"/relations/customers/"+aRelatieCode : null,
                         // https://web.snelstart.nl/administrationId/relations/customers/id     
                     };
                 }
